@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AltaVo
+{
+    public partial class App : Application
+    {
+    }
+}

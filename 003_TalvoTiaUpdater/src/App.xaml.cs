@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TalvoTiaUpdater
+{
+    public partial class App : Application
+    {
+    }
+}
