@@ -1762,7 +1762,7 @@ namespace RalleLor
                 ExecuteRawCommand($"CMD|SET_PARAM|auto_update_lastcheck|{nowUnix}");
                 AboutWindow updateChecker = new AboutWindow();
                 // A silent AboutWindow is created only to run the check; it is never shown here.
-                await updateChecker.RunUpdateCheckCoreAsync(isSilentMode: true);
+                await updateChecker.RunUpdateCheckCoreAsync(isSilent: true);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RalleLor
+{
+    public partial class App : Application
+    {
+    }
+}

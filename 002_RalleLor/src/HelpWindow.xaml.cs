@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace RalleLor
+{
+    public partial class HelpWindow : Window
+    {
+        public HelpWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
