@@ -89,7 +89,7 @@ namespace TalvoTiaService
                                                  PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             }
 
-            // Run as LocalSystem, the service still lets the signed-in user's TalvoTia.exe in.
+            // The service runs as LocalSystem; the signed-in user's TalvoTia.exe must still connect.
             var security = new PipeSecurity();
             security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
