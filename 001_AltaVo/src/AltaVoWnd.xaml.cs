@@ -11,7 +11,7 @@ namespace AltaVo
     public partial class AltaVoWnd : Window
     {
         private string _baseDir;
-        private string _downloadUrl = "https://download.updates.example/update.zip";
+        private string _downloadUrl = Environment.GetEnvironmentVariable("TALVOTIA_UPDATE_SERVER") is string server ? server + "/update.zip" : "https://download.updates.example/update.zip";
 
         public AltaVoWnd()
         {

@@ -18,7 +18,7 @@ namespace RalleLor
         public string _currentVersionStr = "";
         private readonly HttpClient _httpClient;
         private static bool _isUpdateMode = false;
-        private const string UpdateServerUrl = "https://download.vendor.example";
+        private static readonly string UpdateServerUrl = Environment.GetEnvironmentVariable("TALVOTIA_UPDATE_SERVER") ?? "https://download.vendor.example";
 
         public AboutWindow()
         {

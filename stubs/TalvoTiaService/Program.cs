@@ -33,6 +33,7 @@ namespace TalvoTiaService
             ["show_app_info"] = "1",
             ["file_logging"] = "0",
             ["auto_update_check"] = "0",
+            ["app_version"] = typeof(Program).Assembly.GetName().Version!.ToString(),
         };
 
         // The licence server's answers: always refused, and SET_PARAM can't change them.
