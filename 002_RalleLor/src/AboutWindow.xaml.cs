@@ -16,14 +16,13 @@ namespace RalleLor
     public partial class AboutWindow : Window
     {
         public string _currentVersionStr = "";
-        private readonly HttpClient _httpClient;
+        private static readonly HttpClient _httpClient = new HttpClient();
         private static bool _isUpdateMode = false;
         private static readonly string UpdateServerUrl = Environment.GetEnvironmentVariable("TALVOTIA_UPDATE_SERVER") ?? "https://download.vendor.example";
 
         public AboutWindow()
         {
             InitializeComponent();
-            _httpClient = new HttpClient();
             Loaded += AboutWindow_Loaded;
         }
 

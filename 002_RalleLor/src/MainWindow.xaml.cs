@@ -368,13 +368,6 @@ namespace RalleLor
             _pipeThread.IsBackground = true;
             _pipeThread.Start();
 
-            // 3. Приховування вікна при старті в трей
-            if (this.startHidden)
-            {
-               
-                this.Close();
-            }
-
             if (this.afterUpdate)
             {
                 Log("App Updated!");
@@ -403,6 +396,14 @@ namespace RalleLor
                 this.IsTrayIconEnabled = shwIconTray;
 
                 CitadelTrayIcon.Visibility = shwIconTray ? Visibility.Visible : Visibility.Collapsed;
+
+                // 3. Приховування вікна при старті в трей
+                // Only once the tray setting is known: without the icon a hidden window could not
+                // be reached, so it stays minimized on the taskbar.
+                if (this.startHidden && shwIconTray)
+                {
+                    this.Close();
+                }
 
             // В) Синхронізація прапорця файлового логування (file_logging в БД)
             List<string> results_stream_logging = ExecuteRawCommand("CMD|GET_PARAM|file_logging");
@@ -663,8 +664,8 @@ namespace RalleLor
             {
                 // Failures are only logged and an empty list comes back. Callers must read an
                 // empty list as "no answer", as SendCmd and GetConfigFromCore do with their
-                // defaults.
-                Log($"SYSTEM ERROR: Команда '{command}' провалилася: {ex.Message}");
+                // defaults. A failed LOG relay is not logged, since that log would be relayed too.
+                if (!command.StartsWith("LOG|")) Log($"SYSTEM ERROR: Команда '{command}' провалилася: {ex.Message}");
             }
             return results;
         }
@@ -1284,8 +1285,8 @@ namespace RalleLor
             }
             finally
             {
-                // Повертаємо фаєрвол у попередній стан
-                if (wasActive)
+                // Повертаємо фаєрвол у попередній стан, якщо його справді вимкнули
+                if (wasActive && !_isFirewallActive)
                 {
                     Log("SYSTEM: Повертаємо стан фаєрвола назад (ON) через клік кнопки...");
                     BtnMasterSwitch_Click(null, null);
