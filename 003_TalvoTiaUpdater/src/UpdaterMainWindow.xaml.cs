@@ -114,6 +114,8 @@ namespace TalvoTiaUpdater
                     {
                         MessageBox.Show("UI process did not close as expected. Update aborted. Please close TalvoTia manually and try again.",
                                         "Update Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                        TryRestartMainApplication();
+                        Close();
                     });
                     return; 
                 }
