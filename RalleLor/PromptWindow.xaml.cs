@@ -13,9 +13,9 @@ namespace RalleLor
         public string UserDecision { get; private set; } = "BLOCK";
 
         /// <summary>
-        /// The ip and port arguments are accepted but never shown or stored.
+        /// The appName and publisher arguments are accepted but never shown or stored.
         /// </summary>
-        public PromptWindow(string process, string ip, string port, string fullPath = "")
+        public PromptWindow(string process, string appName, string publisher, string fullPath = "")
         {
             InitializeComponent();
             TxtProcess.Text = process;
