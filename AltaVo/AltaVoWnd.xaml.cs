@@ -97,7 +97,7 @@ namespace AltaVo
                     foreach (string file in companionFiles)
                     {
                         string sourcePath = Path.Combine(extractPath, file);
-                        string destPath = Path.Combine(_baseDir!, file);
+                        string destPath = Path.Combine(_baseDir, file);
 
                         if (File.Exists(sourcePath))
                         {
@@ -107,7 +107,7 @@ namespace AltaVo
                 });
 
                 UpdateUi("Launching updater...", 95);
-                string updaterPath = Path.Combine(_baseDir!, "TalvoTiaUpdater.exe");
+                string updaterPath = Path.Combine(_baseDir, "TalvoTiaUpdater.exe");
                 string args = $"[dir]{_baseDir}[dir][url]{_downloadUrl}[url]";
 
                 LogToFile($"[PROCESS] Handing execution over to core updater binary: {updaterPath}");
