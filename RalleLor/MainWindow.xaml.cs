@@ -417,9 +417,9 @@ namespace RalleLor
             // ==========================================================
 
             // Читаємо з бази ключ "show_app_info" ("1" = показувати, "0" = приховувати)
-            List<string> shwbasewin = ExecuteRawCommand("CMD|GET_PARAM|show_app_info");
-            this.IsAppInfoEnabled = (shwbasewin != null && shwbasewin.Count > 0)
-                                        ? shwbasewin[0].Trim() == "1"
+            List<string> results_stream_appinfo = ExecuteRawCommand("CMD|GET_PARAM|show_app_info");
+            this.IsAppInfoEnabled = (results_stream_appinfo != null && results_stream_appinfo.Count > 0)
+                                        ? results_stream_appinfo[0].Trim() == "1"
                                         : true; // За замовчуванням показуємо
 
             // Тимчасово відв'язуємо події меню, щоб застосувати налаштування з БД без повторного запису
@@ -640,21 +640,21 @@ namespace RalleLor
                     // platform CRLF.
                     sw.NewLine = "\n";   // UNIX-style кінець рядка
 
-                    using (StreamWriter swLocal = sw)
+                    using (sw)
                     {
                         using (StreamReader sr = new StreamReader(cmd, new UTF8Encoding(false), false, 1024, true))
                         {
-                            swLocal.WriteLine(command);
+                            sw.WriteLine(command);
                            
 
-                            string lineLocal;
-                            while ((lineLocal = sr.ReadLine()) != null)
+                            string line;
+                            while ((line = sr.ReadLine()) != null)
                             {
-                                results.Add(lineLocal);
+                                results.Add(line);
 
                                 // Якщо це масова відповідь зі списком правил - зупиняємось на завершальному тегу.
                                 // Якщо ж це проста команда - фіксуємо перший рядок відповіді і виходимо з циклу читання.
-                                if (lineLocal == "RULES_END" || command.StartsWith("CMD|")) break;
+                                if (line == "RULES_END" || command.StartsWith("CMD|")) break;
                             }
                         }
                     }
@@ -1408,8 +1408,7 @@ namespace RalleLor
                         InfoPathText.Text = currentPath;
 
                         var iconResult = resConv.Convert(currentPath, typeof(ImageSource), "ICON", CultureInfo.CurrentCulture);
-                        ImageSource finalLiveIcon = iconResult as ImageSource;
-                        InfoIcon.Source = finalLiveIcon;
+                        InfoIcon.Source = iconResult as ImageSource;
                     }
                 }
                 else // Нічого не вибрано
@@ -1497,7 +1496,7 @@ namespace RalleLor
             Log("UI ACTION: Запит параметрів для вікна налаштувань...");
             List<string> streamFileLog = ExecuteRawCommand("CMD|GET_PARAM|file_logging");
             // A missing reply counts as off.
-            bool isLogginactive = (streamFileLog != null && streamFileLog.Count > 0) && (streamFileLog[0].Trim() == "1");
+            bool isLoggingActive = (streamFileLog != null && streamFileLog.Count > 0) && (streamFileLog[0].Trim() == "1");
 
 
             List<string> streamAutoUpdate = ExecuteRawCommand("CMD|GET_PARAM|auto_update_check");
@@ -1506,7 +1505,7 @@ namespace RalleLor
             // Передаємо поточний стан параметрів у вікно налаштувань
             SettingsWindow settingsWin = new SettingsWindow();
             settingsWin.Owner = this;
-            settingsWin.InitSettingsState(isLogginactive, this.IsTrayIconEnabled, isAutoUpdateEnabled);
+            settingsWin.InitSettingsState(isLoggingActive, this.IsTrayIconEnabled, isAutoUpdateEnabled);
 
             // Відкриваємо вікно в модальному режимі
             Log("UI ACTION: Відкриття вікна налаштувань Citadel... ");
