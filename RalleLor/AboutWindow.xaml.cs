@@ -322,7 +322,7 @@ namespace RalleLor
                     {
                         string updaterExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AltaVo.exe");
 
-                        // Зультат: ["OK"] або ["ERROR"]
+                        // Результат: ["OK"] або ["ERROR"]
                         var moveResult = MainWindow.Instance.ExecuteRawCommand($"CMD|MOVE_TO_ALLOWED_NODB|{updaterExePath}");
                         string resultStr = (moveResult != null && moveResult.Count > 0 ? moveResult[0] : "ERROR").Trim();
 

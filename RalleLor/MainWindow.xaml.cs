@@ -373,7 +373,7 @@ namespace RalleLor
                 Log("App Updated!");
             }
 
-                // 4. СИНХРОНІЗАЦІЯ ІНТЕРФЕЙСУ З ДАНИМИ БД
+                // 3. СИНХРОНІЗАЦІЯ ІНТЕРФЕЙСУ З ДАНИМИ БД
                 Log("SYSTEM UI: Синхронізація елементів інтерфейсу з БД...");
 
             // А) Синхронізація головного майстер-переключача 
@@ -397,7 +397,7 @@ namespace RalleLor
 
                 CitadelTrayIcon.Visibility = shwIconTray ? Visibility.Visible : Visibility.Collapsed;
 
-                // 3. Приховування вікна при старті в трей
+                // Приховування вікна при старті в трей
                 // Only once the tray setting is known: without the icon a hidden window could not
                 // be reached, so it stays minimized on the taskbar.
                 if (this.startHidden && shwIconTray)
@@ -1769,7 +1769,7 @@ namespace RalleLor
                 Log($"SYSTEM ERROR: Failed during startup update execution. Details: {ex.Message}");
             }
         }
-        #region MASTER_SWITCH_METHODS
+        #region LICENSE_AND_DATA_PATH_METHODS
 
         /// <summary>
         /// Перевіряє наявність файлу citadel.lic у папці програми в ProgramData.
@@ -1896,6 +1896,6 @@ namespace RalleLor
             return program_data_path;
 
     }
-        #endregion MethodsMASTERSWITCHCOREY
+        #endregion LICENSE_AND_DATA_PATH_METHODS
    }
 }
