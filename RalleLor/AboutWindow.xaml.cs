@@ -222,8 +222,8 @@ namespace RalleLor
                     {
                         var pkg = updates[0].Package;
                         var ver = pkg.Id.Version;
-                        string oStr = $"{ver.Major}.{ver.Minor}.{ver.Build}.{ver.Revision}";
-                        var res = MessageBox.Show($"A new version of Citadel is available: v{oStr}.\nWould you like to install the update now?", "Citadel Update", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                        string newVersionStr = $"{ver.Major}.{ver.Minor}.{ver.Build}.{ver.Revision}";
+                        var res = MessageBox.Show($"A new version of Citadel is available: v{newVersionStr}.\nWould you like to install the update now?", "Citadel Update", MessageBoxButton.YesNo, MessageBoxImage.Information);
                         if (res == MessageBoxResult.Yes)
                         {
                             await context.RequestDownloadAndInstallStorePackageUpdatesAsync(updates);
