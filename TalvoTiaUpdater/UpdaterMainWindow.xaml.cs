@@ -19,7 +19,7 @@ namespace TalvoTiaUpdater
         public UpdaterMainWindow()
         {
             InitializeComponent();
-            Loaded += MainWindow_Loaded;
+            Loaded += UpdaterMainWindow_Loaded;
         }
 
         private void LogToFile(string message)
@@ -32,7 +32,7 @@ namespace TalvoTiaUpdater
             catch { }
         }
 
-        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private async void UpdaterMainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             LogToFile("Updater launched. Analyzing command line arguments...");
             
